@@ -222,8 +222,8 @@ namespace Arma3Module
             if (!File.Exists(BasicCFG))
             {
                 string file = typeof(ModuleMain).Assembly.GetManifestResourceStream("Arma3Module.CONFIG_server.cfg").ReadToEnd();
-                string motd = string.Join(",", module.settings.Arma3.Motd.Split(Environment.NewLine, StringSplitOptions.None).Select(l => "\t\"" + l + "\","));
-                string BasicFileContents = new { module.settings.Arma3.ServerName, module.settings.Arma3.AdminPassword, module.settings.Arma3.PlayerLimit, PublicVon = 1, AllowVon = module.settings.Arma3.EnableVoiceChat ? 0 : 1, Motd = motd }.MergeMembersIntoFormat(file);
+                string motd = string.Join(Environment.NewLine, module.settings.Arma3.Motd.Split(Environment.NewLine, StringSplitOptions.None).Select(l => "\t\"" + l + "\","));
+                string BasicFileContents = new { module.settings.Arma3.ServerName, module.settings.Arma3.AdminPassword, module.settings.Arma3.PlayerLimit, PublicVon = 1, AllowVon = module.settings.Arma3.EnableVoiceChat ? 0 : 1, Motd = motd, module.settings.Arma3.MotdDelay }.MergeMembersIntoFormat(file);
                 File.WriteAllText(BasicCFG, BasicFileContents);
                 module.log.Debug("Writing first version of server config");
             }
