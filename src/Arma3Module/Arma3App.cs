@@ -283,7 +283,8 @@ namespace Arma3Module
                 else
                     module.log.Info("RCON connection successful.");
 
-                State = ApplicationState.Ready;
+                if (State == ApplicationState.Starting)
+                    State = ApplicationState.Ready;
             }
             catch (Exception e)
             {
@@ -292,7 +293,8 @@ namespace Arma3Module
 
                 //Even if RCON connection fails,
                 //the server is still running, so we should treat it as ready.
-                State = ApplicationState.Ready;
+                if (State == ApplicationState.Starting)
+                    State = ApplicationState.Ready;
             }
         }
 
@@ -413,8 +415,12 @@ namespace Arma3Module
         {
             if (State != ApplicationState.Stopped)
             {
+                bool rconReady = State != ApplicationState.Starting && rcon?.StartupCheck == true;
                 State = andRestart ? ApplicationState.Restarting : ApplicationState.Stopping;
-                WriteLine("#shutdown");
+                if (rconReady)
+                    WriteLine("#shutdown");
+                else
+                    ApplicationProcess?.Kill();
             }
         }
 
@@ -459,7 +465,12 @@ namespace Arma3Module
         public void WriteLine(string message)
         {
             if (State != ApplicationState.Stopped && State != ApplicationState.Sleeping)
-                Task.Run(() => rcon.SendMessage(message));
+            {
+                if (State != ApplicationState.Starting && rcon?.StartupCheck == true)
+                    Task.Run(() => rcon.SendMessage(message));
+                else
+                    module.log.Warning("RCON is not connected, console write unavailable.");
+            }
         }
 
         [ScheduleableTask("Send a command to the ARMA3 Server")]

@@ -28,6 +28,12 @@ namespace Arma3Module.Tests
             host.App.UserJoins += (o, e) => joined.Add(e.User.Id);
             host.App.UserLeaves += (o, e) => left.Add(e.User.Name);
 
+            // A stop before RCon is up ends the server too, on the first run and on a later one.
+            Assert.True(host.App.Start().Status);
+            host.App.Stop();
+            Host.WaitFor(() => host.App.State == ApplicationState.Stopped);
+            Assert.True(host.App.ApplicationProcess.HasExited);
+
             Assert.True(host.App.Start().Status);
             Host.WaitFor(() => host.App.State == ApplicationState.Ready);
 
@@ -62,6 +68,11 @@ namespace Arma3Module.Tests
             host.App.Stop();
             Host.WaitFor(() => host.App.State == ApplicationState.Stopped);
             Assert.Empty(host.App.Users);
+            Assert.True(host.App.ApplicationProcess.HasExited);
+
+            host.App.Start();
+            host.App.Stop();
+            Host.WaitFor(() => host.App.State == ApplicationState.Stopped);
             Assert.True(host.App.ApplicationProcess.HasExited);
         }
 
