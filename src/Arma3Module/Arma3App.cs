@@ -298,6 +298,8 @@ namespace Arma3Module
             }
         }
 
+        private bool RconReady => State != ApplicationState.Starting && rcon?.StartupCheck == true;
+
         public async Task Ping()
         {
             if (State == ApplicationState.Ready)
@@ -415,7 +417,7 @@ namespace Arma3Module
         {
             if (State != ApplicationState.Stopped)
             {
-                bool rconReady = State != ApplicationState.Starting && rcon?.StartupCheck == true;
+                bool rconReady = RconReady;
                 State = andRestart ? ApplicationState.Restarting : ApplicationState.Stopping;
                 if (rconReady)
                     WriteLine("#shutdown");
@@ -466,7 +468,7 @@ namespace Arma3Module
         {
             if (State != ApplicationState.Stopped && State != ApplicationState.Sleeping)
             {
-                if (State != ApplicationState.Starting && rcon?.StartupCheck == true)
+                if (RconReady)
                     Task.Run(() => rcon.SendMessage(message));
                 else
                     module.log.Warning("RCON is not connected, console write unavailable.");
