@@ -114,7 +114,6 @@ namespace Arma3Module
 
             string armadir = Path.Combine(module.settings.Arma3.SteamCMDPath, AppID.ToString());
             string ProfilesPath = Path.GetFullPath(Path.Combine(armadir, "A3Master"));
-            string LogFilesPath = Path.GetFullPath(Path.Combine(armadir, "A3Files"));
             string BEPath = Path.GetFullPath(Path.Combine(ProfilesPath, "battleye"));
 
             WriteBEConfig(BEPath);
@@ -160,7 +159,7 @@ namespace Arma3Module
                 CreateNoWindow = true,
                 WorkingDirectory = armadir,
                 FileName = ApplicationPath,
-                Arguments = $"{launchString}"
+                Arguments = launchString
             };
 
             ApplicationProcess.EnableRaisingEvents = true;
@@ -206,9 +205,6 @@ namespace Arma3Module
 
             string armadir = Path.Combine(module.settings.Arma3.SteamCMDPath, AppID.ToString());
             string ApplicationPath = Path.Combine(armadir, ServerAppPath[module.os]);
-            string ProfilesPath = Path.GetFullPath(Path.Combine(armadir, "A3Master"));
-            string LogFilesPath = Path.GetFullPath(Path.Combine(armadir, "A3Files"));
-            string BEPath = Path.GetFullPath(Path.Combine(ProfilesPath, "battleye"));
 
             if (!File.Exists(ApplicationPath))
             {
@@ -361,7 +357,6 @@ namespace Arma3Module
         {
             string GUID = match.Groups[1].Value;
             string sessionId = match.Groups[2].Value;
-            string Nickname = match.Groups[3].Value;
 
             var existingUser = Users.Where(u => u.SessionID == sessionId).FirstOrDefault();
             //should never happen
