@@ -74,10 +74,10 @@ namespace Arma3Module
 
         public bool IsGameServerInstalled()
         {
-            string appdir = Path.Combine(Path.Combine(module.settings.Arma3.SteamCMDPath, AppID.ToString()), ServerAppPath[module.os]);
+            string appPath = Path.Combine(Path.Combine(module.settings.Arma3.SteamCMDPath, AppID.ToString()), ServerAppPath[module.os]);
 
-            module.log.Info($"Checking for server at {appdir}");
-            bool installed = File.Exists(appdir);
+            module.log.Info($"Checking for server at {appPath}");
+            bool installed = File.Exists(appPath);
 
             module.log.Info(installed ? "File found OK" : "File not found, presumed missing.");
 
@@ -167,8 +167,8 @@ namespace Arma3Module
 
             if (module.os == SupportedOS.Linux)
             {
-                ApplicationProcess.OutputDataReceived += (o, e) => ProcessRconOutput(e.Data);
-                ApplicationProcess.ErrorDataReceived += (o, e) => ProcessRconOutput(e.Data);
+                ApplicationProcess.OutputDataReceived += (o, e) => ProcessServerOutput(e.Data);
+                ApplicationProcess.ErrorDataReceived += (o, e) => ProcessServerOutput(e.Data);
             }
         }
 
@@ -307,10 +307,10 @@ namespace Arma3Module
         private void Rcon_DataReceived(object sender, BattlEyePacket e)
         {
             if (!string.IsNullOrEmpty(e.Body))
-                ProcessRconOutput(e.Body);
+                ProcessServerOutput(e.Body);
         }
 
-        private void ProcessRconOutput(string output)
+        private void ProcessServerOutput(string output)
         {
             var entry = new ConsoleEntry
             {
